@@ -1,9 +1,10 @@
 // Stands in for the Service Control Manager, which Mono lacks: each service's status is kept in a file named after it.
 namespace System.ServiceProcess
 {
+    using System.ComponentModel;
     using System.IO;
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         private readonly string mFile;
 

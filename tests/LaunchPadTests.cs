@@ -46,7 +46,7 @@ namespace Keysight.LORROVIK.mmWave.Tests
         [InlineData("Stop", "Stopped", "Stopped")]
         public void StartAndStopActOnlyFromTheRightStatus(string command, string before, string after)
         {
-            var service = Install("TestControl" + command + before, before);
+            var service = Install("TestControl", before);
             var reply = Send("SetDiagnosticProperty", 3, new JObject { ["Name"] = command, ["Value"] = service });
             Assert.Equal("SetDiagnosticPropertyAcknowledgement", (string)reply["MessageType"]);
             Assert.Equal(3, (int)reply["Sequence"]);
@@ -69,9 +69,14 @@ namespace Keysight.LORROVIK.mmWave.Tests
         }
 
         [Fact]
-        public void UnhandledMessagesAreRefused()
+        public void UnhandledMessagesAndServicesAreRefused()
         {
-            var reply = Send("SetDiagnosticProperty", 6, new JObject { ["Name"] = "Pause", ["Value"] = "TestPause" });
+            var service = Install("TestNotAllowed", "Stopped");
+            var reply = Send("SetDiagnosticProperty", 2, new JObject { ["Name"] = "Start", ["Value"] = service });
+            Assert.Equal("ErrorMessage", (string)reply["MessageType"]);
+            Assert.Equal("Stopped", File.ReadAllText(Path.Combine(mServicesFolder, service)).Trim());
+
+            reply = Send("SetDiagnosticProperty", 6, new JObject { ["Name"] = "Pause", ["Value"] = "TestPause" });
             Assert.Equal("ErrorMessage", (string)reply["MessageType"]);
             Assert.Equal("Unhandled diagnostic message: Pause", (string)reply["Body"]["Message"]);
 

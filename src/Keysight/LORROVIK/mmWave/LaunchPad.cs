@@ -2,7 +2,9 @@ namespace Keysight.LORROVIK.mmWave
 {
     using System;
     using System.Collections.Generic;
+    using System.Configuration;
     using System.IO;
+    using System.Linq;
     using System.ServiceProcess;
     using CommFabric.Messages;
     using CommFabric.Transport;
@@ -13,6 +15,7 @@ namespace Keysight.LORROVIK.mmWave
         private ReplyChannel replyChannel;
         private readonly string logFileName = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Keysight\\S9100A\\Logs\\ServiceLaunchPad.log";
         private readonly Dictionary<string, object> mServiceNameLocks = new Dictionary<string, object>();
+        private readonly string[] mAllowedServices = (ConfigurationManager.AppSettings["AllowedServices"] ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
         #region ShellCommands
         public LaunchPad()
@@ -135,6 +138,11 @@ namespace Keysight.LORROVIK.mmWave
             {
                 var receivedMessage = MessageHandler.InterpretMessage(value) as SetDiagnosticProperty;
                 var name = receivedMessage.Name;
+                if ((name == "Start" || name == "Stop") && !this.mAllowedServices.Contains(receivedMessage.Value, StringComparer.OrdinalIgnoreCase))
+                {
+                    throw new ApplicationException("The service " + receivedMessage.Value + " is not in the AllowedServices setting of the Service LaunchPad.");
+                }
+
                 switch (name)
                 {
                     case "Start":
@@ -209,7 +217,7 @@ namespace Keysight.LORROVIK.mmWave
         {
             this.LogMessage("Attempting to obtain the status of service: " + serviceName, "Info");
 
-            var controller = new ServiceController(serviceName);
+            using var controller = new ServiceController(serviceName);
             controller.Refresh();
             this.LogMessage("The status of " + serviceName + ": " + controller.Status, "Info");
 
@@ -220,7 +228,7 @@ namespace Keysight.LORROVIK.mmWave
         {
             lock (this.ObtainLock(serviceName))
             {
-                var controller = new ServiceController(serviceName);
+                using var controller = new ServiceController(serviceName);
                 controller.Refresh();
                 if (controller.Status == ServiceControllerStatus.Stopped || controller.Status == ServiceControllerStatus.StopPending)
                 {
@@ -238,7 +246,7 @@ namespace Keysight.LORROVIK.mmWave
         {
             lock (this.ObtainLock(serviceName))
             {
-                var controller = new ServiceController(serviceName);
+                using var controller = new ServiceController(serviceName);
                 controller.Refresh();
                 if (controller.Status == ServiceControllerStatus.Running)
                 {
@@ -254,12 +262,15 @@ namespace Keysight.LORROVIK.mmWave
 
         public object ObtainLock(string key)
         {
-            if (!this.mServiceNameLocks.ContainsKey(key))
+            lock (this.mServiceNameLocks)
             {
-                this.mServiceNameLocks.Add(key, new object());
-            }
+                if (!this.mServiceNameLocks.ContainsKey(key))
+                {
+                    this.mServiceNameLocks.Add(key, new object());
+                }
 
-            return this.mServiceNameLocks[key];
+                return this.mServiceNameLocks[key];
+            }
         }
         #endregion
     }
