@@ -39,7 +39,7 @@ namespace Keysight.LORROVIK.mmWave
         protected override void OnStart(string[] args)
         {
             this.LogMessage("Starting the Service LaunchPad.", "Info");
-            this.LogMessage($"Setting up reply channel listener on: {"localhost"}:{5702}.", "Info");
+            this.LogMessage("Setting up reply channel listener on: localhost:5702.", "Info");
             this.SetupReplyChannel("localhost", 5702);
         }
 
