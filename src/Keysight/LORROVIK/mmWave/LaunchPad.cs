@@ -174,11 +174,10 @@ namespace Keysight.LORROVIK.mmWave
             {
                 var receivedMessage = MessageHandler.InterpretMessage(value) as GetDiagnosticProperty;
                 var serviceStatus = this.ServiceStatus(receivedMessage.Name);
-                var diagnosticName = receivedMessage.Name;
 
                 return MessageHandler.CreateMessage(new GetDiagnosticPropertyAcknowledgement
                 {
-                    Name = diagnosticName,
+                    Name = receivedMessage.Name,
                     Value = serviceStatus
                 });
             }
